@@ -32,7 +32,7 @@ namespace StringEqualityTest
             foreach (var result in q)
             {
                 // In C#, == on strings is ordinal and case-sensitive, and null equals null. This
-                // loop therefore prints four pairs: A/A, B/B, empty/empty and null/null.
+                // loop therefore prints three pairs: A/A, empty/empty and null/null.
                 Console.WriteLine("'{0}' = '{1}'", 
                     result.FirstCode ?? "null",
                     result.SecondCode ?? "null");
