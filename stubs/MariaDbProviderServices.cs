@@ -43,7 +43,7 @@ namespace StringEqualityTest
                     case DbJoinExpression join when join.ExpressionKind == DbExpressionKind.InnerJoin:
                         return From(join.Left) + " INNER JOIN " + From(join.Right) + " ON " + Sql(join.JoinCondition);
                     case DbScanExpression scan:
-                        return Quote(scan.Target.Table ?? scan.Target.Name);
+                        return Quote(scan.Target.Table);
                     case DbPropertyExpression property:
                         // A column of a joined row is reached through the join's variable and the binding's name.
                         return Quote(property.Instance is DbPropertyExpression binding ? binding.Property.Name
@@ -100,7 +100,7 @@ namespace StringEqualityTest
 
         protected override string DbCreateDatabaseScript(string providerManifestToken, StoreItemCollection storeItemCollection) =>
             string.Concat(storeItemCollection.GetItems<EntityContainer>().SelectMany(c => c.BaseEntitySets.OfType<EntitySet>())
-                .Select(set => "CREATE TABLE " + Quote(set.Table ?? set.Name) + " ("
+                .Select(set => "CREATE TABLE " + Quote(set.Table) + " ("
                     + string.Concat(set.ElementType.Properties.Select(p => Quote(p.Name) + " " + p.TypeName
                         + (p.TypeName == "varchar" ? "(" + p.MaxLength + ")" : "") + (p.Nullable ? " NULL" : " NOT NULL")
                         + (p.StoreGeneratedPattern == StoreGeneratedPattern.Identity ? " AUTO_INCREMENT" : "") + ", "))
